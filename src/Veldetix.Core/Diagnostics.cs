@@ -29,6 +29,9 @@ public sealed class DslException : System.Exception
 {
     public string Code { get; }
 
+    /// <summary>The structured compile diagnostics (§6a) when the error is a failed compile.</summary>
+    public CompileDiagnostic[] Diagnostics { get; init; } = System.Array.Empty<CompileDiagnostic>();
+
     public DslException(string code, string message) : base(message)
     {
         Code = code;
