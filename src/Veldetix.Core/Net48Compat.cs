@@ -29,7 +29,7 @@ namespace System
                     windows ? $"/T /F /PID {process.Id}" : $"-KILL -P {process.Id}");
                 killer?.WaitForExit();
             }
-            process.Kill();
+            if (!process.HasExited) process.Kill();   // taskkill /T ends the process too
         }
 
         /// <summary>Adds the key, or replaces its value when present.</summary>

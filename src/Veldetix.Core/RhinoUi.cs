@@ -68,7 +68,7 @@ public static class RhinoUi
             if (done.Wait(timeoutMs) == false)
                 throw new System.TimeoutException(
                     $"UI-thread op exceeded {timeoutMs}ms (cold-start hang?)");
-            if (captured != null) throw new System.InvalidOperationException(captured.Message, captured);
+            if (captured != null) System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(captured).Throw();
             return result!;
         }
     }

@@ -190,7 +190,8 @@ public static class Onboarding
     {
         if (!System.IO.Directory.Exists(pkgRoot)) return false;
         bool hasVersion = false;
-        try { hasVersion = System.IO.Directory.GetDirectories(pkgRoot).Any(d => System.IO.Directory.EnumerateFileSystemEntries(d).Any()); } catch { }
+        try { hasVersion = System.IO.Directory.GetDirectories(pkgRoot).Any(d => System.IO.Directory.EnumerateFileSystemEntries(d).Any()); }
+        catch { return false; }   // illeggibile (lock, accesso negato): non e' provato che sia una carcassa
         if (hasVersion) return false;   // contenuto presente: non e' una carcassa
         try { System.IO.Directory.Delete(pkgRoot, recursive: true); } catch { }
         return true;
@@ -310,6 +311,7 @@ public static class Onboarding
                 pushJs("window.__claudeInstall('fail', 'installer timeout (10 min) - process terminated');");
                 return;
             }
+            proc.WaitForExit();   // senza timeout attende anche la fine dell'output rediretto: nessuna riga persa
             var found = DetectClaude();
             if (found is not null)
                 pushJs($"window.__claudeInstall('done', {System.Text.Json.JsonSerializer.Serialize(found)});");

@@ -8,7 +8,8 @@ using Veldetix.Core;
 /// <summary>
 /// The local HTTP bridge agents call: POST /api/dsl with {"verb": "...", "args": {...}}, answered
 /// with {"ok": true, "result": ...} or {"ok": false, "code": ..., "message": ...} (ErrorModel).
-/// Localhost only. Each request is served off the UI thread; the verbs marshal through RhinoUi.
+/// Localhost only, and not for web pages: a request that carries an Origin header (a browser's) is
+/// refused with 403. Each request is served off the UI thread; the verbs marshal through RhinoUi.
 /// </summary>
 public static class BridgeServer
 {
@@ -30,7 +31,7 @@ public static class BridgeServer
             return;
         }
         VeldetixContext.ServerPort = DefaultPort;
-        new Thread(() => { while (true) { var context = listener.GetContext(); ThreadPool.QueueUserWorkItem(_ => Serve(context)); } })
+        new Thread(() => { while (true) { var context = listener.GetContext(); ThreadPool.QueueUserWorkItem(_ => { try { Serve(context); } catch (Exception e) when (e is HttpListenerException or IOException) { } }); } })
             { IsBackground = true, Name = "Obvomex bridge" }.Start();
         Rhino.RhinoApp.WriteLine($"[Obvomex] bridge HTTP: POST http://localhost:{DefaultPort}/api/dsl");
     }
@@ -43,7 +44,13 @@ public static class BridgeServer
             response.StatusCode = 404;
             return;
         }
+        if (context.Request.Headers["Origin"] is not null)
+        {
+            response.StatusCode = 403;
+            return;
+        }
         Dictionary<string, object?> reply;
+        string json;
         try
         {
             using var reader = new StreamReader(context.Request.InputStream, Encoding.UTF8);
@@ -53,13 +60,15 @@ public static class BridgeServer
                 foreach (var p in a.EnumerateObject()) args[p.Name] = ToValue(p.Value);
             var verb = body.RootElement.GetProperty("verb").GetString() ?? "";
             reply = new() { ["ok"] = true, ["result"] = Veldetix.Dsl.Verbs.Dispatch(verb, args) };
+            json = JsonSerializer.Serialize(reply);
         }
         catch (Exception e)
         {
             var (code, message) = ErrorModel.Translate(e);
             reply = new() { ["ok"] = false, ["code"] = code, ["message"] = message };
+            json = JsonSerializer.Serialize(reply);
         }
-        var bytes = Encoding.UTF8.GetBytes(JsonSerializer.Serialize(reply));
+        var bytes = Encoding.UTF8.GetBytes(json);
         response.ContentType = "application/json";
         response.OutputStream.Write(bytes, 0, bytes.Length);
     }

@@ -90,7 +90,6 @@ namespace Grasshopper.Kernel
     {
         string NickName { get; set; }
         IGH_Structure VolatileData { get; }
-        void AddVolatileData(GH_Path path, int index, object data);
     }
 
     public interface IGH_BakeAwareData
@@ -143,18 +142,12 @@ namespace Grasshopper.Kernel
         public readonly List<IGH_Goo> Data = new List<IGH_Goo>();
         public string NickName { get; set; }
         public IGH_Structure VolatileData => this;
-        public void AddVolatileData(GH_Path path, int index, object data) => Data.Add(new GH_ObjectWrapper(data));
         public IEnumerable<IGH_Goo> AllData(bool skipNulls) => Data;
     }
 }
 
 namespace Grasshopper.Kernel.Data
 {
-    public class GH_Path
-    {
-        public GH_Path(int index) { }
-    }
-
     public interface IGH_Structure
     {
         IEnumerable<IGH_Goo> AllData(bool skipNulls);
@@ -164,12 +157,6 @@ namespace Grasshopper.Kernel.Data
 namespace Grasshopper.Kernel.Types
 {
     public interface IGH_Goo { }
-
-    public class GH_ObjectWrapper : IGH_Goo
-    {
-        public GH_ObjectWrapper(object value) { Value = value; }
-        public object Value { get; set; }
-    }
 
     public class GH_Point : IGH_Goo, IGH_BakeAwareData
     {

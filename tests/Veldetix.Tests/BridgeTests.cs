@@ -10,9 +10,10 @@ namespace Veldetix.Tests;
 
 public class BridgeTests
 {
-    private static JsonElement Post(string verb, string args = "{}")
+    private static JsonElement Post(string verb, string args = "{}", string? origin = null)
     {
         using var web = new WebClient();
+        if (origin is not null) web.Headers.Add("Origin", origin);
         var reply = web.UploadString($"http://localhost:{VeldetixContext.ServerPort}/api/dsl", $"{{\"verb\":\"{verb}\",\"args\":{args}}}");
         return JsonDocument.Parse(reply).RootElement;
     }
@@ -53,6 +54,7 @@ public class BridgeTests
 
         File.Delete(row);
         File.Delete(hand);
+        Assert.Equal("REF_UNKNOWN", Post("tool.run", "{\"name\":\"Row\"}").GetProperty("code").GetString());
         Assert.Equal(new[] { "Row" }, Names(Post("ghingest", "{\"prune\":true}").GetProperty("result").GetProperty("pruned")));
         Assert.Null(ToolRegistryStore.LoadManifest("Row"));
         Assert.Contains(PromotionManager.All, m => m.Name == "Hand_Made");
@@ -70,5 +72,11 @@ public class BridgeTests
         var unknown = Post("teleport");
         Assert.False(unknown.GetProperty("ok").GetBoolean());
         Assert.Equal("REF_UNKNOWN", unknown.GetProperty("code").GetString());
+
+        var page = Assert.Throws<WebException>(() => Post("sync", "{}", "https://example.com"));
+        Assert.Equal(HttpStatusCode.Forbidden, ((HttpWebResponse)page.Response).StatusCode);
+
+        ToolInstaller.Install("Ratio", "public static class Tool { public static double Run() { return 0.0 / 0; } }", "d", "d", null);
+        Assert.Equal("ARG_INVALID", Post("tool.run", "{\"name\":\"Ratio\"}").GetProperty("code").GetString());
     }
 }

@@ -10,7 +10,7 @@ using Onboarding = Veldetix.Onboarding.Onboarding;
 
 public class OnboardingTests
 {
-    private static readonly string Packages = Path.Combine(SuitePaths.RoamingAppData, "McNeel", "Rhinoceros", "packages", "8.0");
+    private static string Packages => Path.Combine(SuitePaths.RoamingAppData, "McNeel", "Rhinoceros", "packages", "8.0");
     private readonly string _workspace = Path.Combine(TestHost.Sandbox, "ws-" + Guid.NewGuid().ToString("N"));
 
     /// <summary>Each case starts as a first start: no flag, no marker, no package, no wizard.</summary>

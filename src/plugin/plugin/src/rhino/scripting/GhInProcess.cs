@@ -1,7 +1,6 @@
 namespace Veldetix.Gh;
 
 using Grasshopper.Kernel;
-using Grasshopper.Kernel.Data;
 
 /// <summary>Esito di RunInstantiated: gli id degli oggetti bakati nel documento Rhino attivo.</summary>
 public sealed record GhRunResult(List<Guid> Ids);
@@ -39,7 +38,7 @@ public static class GhInProcess
         var definition = new GH_Document();
         definition.AddObject(component, false);
         foreach (var input in component.Params.Input)
-            if (inputs.TryGetValue(input.NickName, out var value)) input.AddVolatileData(new GH_Path(0), 0, value);
+            if (inputs.TryGetValue(input.NickName, out var value)) ((dynamic)input).SetPersistentData(new[] { value });   // il solve azzera i dati volatili di un input non collegato
         definition.NewSolution(false);
 
         var doc = Rhino.RhinoDoc.ActiveDoc ?? throw new InvalidOperationException("nessun RhinoDoc attivo");
