@@ -49,7 +49,6 @@ public static class BridgeServer
             response.StatusCode = 403;
             return;
         }
-        Dictionary<string, object?> reply;
         string json;
         try
         {
@@ -59,14 +58,12 @@ public static class BridgeServer
             if (body.RootElement.TryGetProperty("args", out var a) && a.ValueKind == JsonValueKind.Object)
                 foreach (var p in a.EnumerateObject()) args[p.Name] = ToValue(p.Value);
             var verb = body.RootElement.GetProperty("verb").GetString() ?? "";
-            reply = new() { ["ok"] = true, ["result"] = Veldetix.Dsl.Verbs.Dispatch(verb, args) };
-            json = JsonSerializer.Serialize(reply);
+            json = JsonSerializer.Serialize(new Dictionary<string, object?> { ["ok"] = true, ["result"] = Veldetix.Dsl.Verbs.Dispatch(verb, args) });
         }
         catch (Exception e)
         {
             var (code, message) = ErrorModel.Translate(e);
-            reply = new() { ["ok"] = false, ["code"] = code, ["message"] = message };
-            json = JsonSerializer.Serialize(reply);
+            json = JsonSerializer.Serialize(new Dictionary<string, object?> { ["ok"] = false, ["code"] = code, ["message"] = message });
         }
         var bytes = Encoding.UTF8.GetBytes(json);
         response.ContentType = "application/json";
