@@ -1,16 +1,16 @@
 namespace Veldetix.Core;
 
-// Error handling & diagnostics (TECH_DESIGN_BUILDER.md §6). Nothing propagates past the
+// Error handling & diagnostics. Nothing propagates past the
 // command boundary in raw form: compile errors come back as structured diagnostics; builder
 // exceptions become Success=false + stable error code; the UI thread is NEVER left hung.
 
 /// <summary>
-/// One structured compiler diagnostic (§6a): stable code + LLM-friendly message +
+/// One structured compiler diagnostic: stable code + LLM-friendly message +
 /// line/column in the wrapped generated source. Never a raw Roslyn dump.
 /// </summary>
 public sealed record CompileDiagnostic(string Code, string Message, string Severity, int Line, int Column);
 
-/// <summary>Compile outcome (§6a): either an assembly emitted, or structured diagnostics.</summary>
+/// <summary>Compile outcome: either an assembly emitted, or structured diagnostics.</summary>
 public sealed record CompileResult(bool Success, CompileDiagnostic[] Diagnostics, long CompileMs, byte[] Bytes)
 {
     public static CompileResult Ok(byte[] bytes, long compileMs) =>
@@ -21,7 +21,7 @@ public sealed record CompileResult(bool Success, CompileDiagnostic[] Diagnostics
 }
 
 /// <summary>
-/// Internal exception carrying a stable error-catalog code (§6b). Builder methods throw
+/// Internal exception carrying a stable error-catalog code. Builder methods throw
 /// this; the command boundary translates it (or any other exception) via
 /// <see cref="ErrorModel.Translate"/>.
 /// </summary>
@@ -29,7 +29,7 @@ public sealed class DslException : System.Exception
 {
     public string Code { get; }
 
-    /// <summary>The structured compile diagnostics (§6a) when the error is a failed compile.</summary>
+    /// <summary>The structured compile diagnostics when the error is a failed compile.</summary>
     public CompileDiagnostic[] Diagnostics { get; init; } = System.Array.Empty<CompileDiagnostic>();
 
     public DslException(string code, string message) : base(message)
@@ -39,7 +39,7 @@ public sealed class DslException : System.Exception
 }
 
 /// <summary>
-/// The §6b error taxonomy rendered at the command boundary. Every exception maps to a
+/// The error taxonomy rendered at the command boundary. Every exception maps to a
 /// stable code prefix (LLMs key off the prefix).
 /// </summary>
 public static class ErrorModel

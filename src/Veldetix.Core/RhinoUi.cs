@@ -1,7 +1,7 @@
 namespace Veldetix.Core;
 
 // The ONE place the UI-thread marshal discipline lives (best-practices: "Never let the UI
-// thread hang waiting on itself"; TECH_DESIGN_BUILDER.md §7.1): bounded wait, re-throw,
+// thread hang waiting on itself"): bounded wait, re-throw,
 // fail-fast detection (UI_TIMEOUT).
 
 using System.Threading;
@@ -12,7 +12,7 @@ using System.Threading;
 /// </summary>
 public static class RhinoUi
 {
-    /// <summary>Bounded per-op UI marshal timeout (TECH_DESIGN_BUILDER.md §7.1: 10 s).</summary>
+    /// <summary>Bounded per-op UI marshal timeout (10 s).</summary>
     public const int DefaultTimeoutMs = 10000;
 
     private static int _uiThreadId = -1;

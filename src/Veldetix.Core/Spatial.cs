@@ -2,7 +2,7 @@ namespace Veldetix.Spatial;
 
 using Rhino.Geometry;
 
-/// <summary>A work frame builders' planar math lives in (TECH_DESIGN §4).</summary>
+/// <summary>A work frame builders' planar math lives in.</summary>
 public interface IFrame
 {
     /// <summary>The plane the frame is anchored to.</summary>

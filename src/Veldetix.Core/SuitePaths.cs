@@ -4,7 +4,7 @@ using System.IO;
 
 /// <summary>
 /// Path resolution for the Veldetix suite that can be redirected into a THROWAWAY sandbox during the
-/// onboarding test, per suite_planning_principles.md §37.2b.8 #15 (what matters is the INVARIANT:
+/// onboarding test (what matters is the INVARIANT:
 /// the mechanism physically cannot touch the host's real data at any layer; it does NOT have to
 /// be the same mechanism as real end-user install).
 ///

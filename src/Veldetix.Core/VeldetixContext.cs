@@ -2,8 +2,8 @@ namespace Veldetix.Core;
 
 // Process-global handles, created once at plugin load. Singletons by design: MentalMap=stateful
 // cache, TouchGate=serialization point, ToolRegistry=runtime dispatch, NamedPlanes=future frame
-// registry. Scene reads never go through these — the scene walk stays live (gates §3.2).
-// RhinoCommon only (rhino-guru §1b): no Plugin .State — Map/TouchGate are plain statics here.
+// registry. Scene reads never go through these — the scene walk stays live.
+// RhinoCommon only: no Plugin .State — Map/TouchGate are plain statics here.
 
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -22,19 +22,19 @@ using Rhino.UI;
 /// </summary>
 public static class VeldetixContext
 {
-    // Scene reads NEVER go through MentalMap (gates §3.2). Map is a perception-side cache fed
+    // Scene reads NEVER go through MentalMap. Map is a perception-side cache fed
     // by delta events.
     public static MentalMap Map;                     // perception cache (stateful, single threaded)
-    public static object TouchGate;                  // THE serialization point (one instance, §3.3)
+    public static object TouchGate;                  // THE serialization point (one instance)
     public static ToolRegistry ToolRegistry;         // runtime dispatch for ai.tool.call / tool.run
     public static RoslynCompiler Compiler;           // compile engine (compiled-tool + script backends)
     public static ToolDispatchCache DispatchCache;   // hash(name+payload+rev) → mutation-delta bundle
     public static int ServerPort;                    // per-domain BridgeServer port (local HTTP API)
-    public static readonly Dictionary<string, Plane> NamedPlanes = new();   // future frame registry (§4)
+    public static readonly Dictionary<string, Plane> NamedPlanes = new();   // future frame registry
 
     // ACTIVE WORK FRAME. Every builder's planar math runs in WorkFrame. An unset frame reads
     // as PlaneFrame.WorldXY, whose ToWorld/FromWorld are pure identity — the identity baseline
-    // the scene-equivalence gate was established against (TECH_DESIGN §4.4).
+    // the scene-equivalence gate was established against.
     //
     // DOC-AFFINITY: the frame is an affine map OF A DOCUMENT. A frame left on the singleton
     // from an ai.frame.set on document A must never meet document B, or a body is computed
@@ -77,7 +77,7 @@ public static class VeldetixContext
     /// <summary>
     /// True when the active work frame is the identity baseline (WorldXY), so the callsite
     /// can skip the NumToFrame encode entirely and stay byte-identical to the unmodified path
-    /// (TECH_DESIGN §4.4 scene-equivalence gate).
+    /// (the scene-equivalence gate).
     /// </summary>
     public static bool WorkFrameIsDefault => WorkFrame == (IFrame)PlaneFrame.WorldXY;
 
@@ -104,7 +104,7 @@ public static class VeldetixContext
     }
 
     /// <summary>
-    /// Read an object's NL-level Origin tag (provenance sidecar, TD §8a).
+    /// Read an object's NL-level Origin tag (provenance sidecar).
     /// </summary>
     /// <param name="doc">The document holding the object.</param>
     /// <param name="id">The object's Rhino id.</param>
@@ -127,7 +127,7 @@ public static class VeldetixContext
         }
     }
 
-    /// <summary>Carry provenance across a retiring op (TD §8a). Writes the preserved origin
+    /// <summary>Carry provenance across a retiring op. Writes the preserved origin
     /// tag onto the new id and swaps the map entry from the old id to the new one. Called by
     /// the transform ops just before the old id is deleted.</summary>
     /// <param name="oldId">The id being replaced (about to be deleted).</param>
@@ -154,7 +154,7 @@ public static class VeldetixContext
         if (Map is not null) Map.Remove(id);
     }
 
-    /// <summary>Lifecycle reconcile (TD §11b): mark the cache stale and run BootScan on the
+    /// <summary>Lifecycle reconcile: mark the cache stale and run BootScan on the
     /// active document. Called from the document/lifecycle delta handlers.</summary>
     public static void MarkStaleAndReconcile()
     {

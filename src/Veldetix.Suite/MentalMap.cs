@@ -1,7 +1,7 @@
 namespace Veldetix.Perception;
 
 /// <summary>
-/// MAPPA MENTALE — cache di percezione degli oggetti del documento (§2.1): SEGUE il modello,
+/// MAPPA MENTALE — cache di percezione degli oggetti del documento: SEGUE il modello,
 /// alimentata dagli eventi delta e ricostruita da BootScan. Single-threaded (UI thread).
 /// </summary>
 public sealed class MentalMap
@@ -21,7 +21,7 @@ public sealed class MentalMap
     /// <summary>Toglie la voce di un oggetto.</summary>
     public void Remove(Guid id) => _entries.Remove(id);
 
-    /// <summary>Segna la mappa come non piu' affidabile (§11b).</summary>
+    /// <summary>Segna la mappa come non piu' affidabile.</summary>
     public void MarkStale() => Stale = true;
 
     /// <summary>Re-bootstrap dai Document Objects: dimentica tutto, inserisce ogni oggetto del

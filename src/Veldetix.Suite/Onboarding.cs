@@ -14,14 +14,14 @@ public static class Onboarding
 {
     // wizard-suppress e' sotto LocalAppData: una cartella dedicata (non la
     // root) per non mescolarsi ai marker di Robochat.
-    // CONTRATTO: path condiviso con Robochat (§31).
+    // CONTRATTO: path condiviso con Robochat.
     public static string SuppressDir => System.IO.Path.Combine(Veldetix.Core.SuitePaths.LocalAppData, "Veldetix", "wizard-suppress");
     public static string MyMarker => System.IO.Path.Combine(SuppressDir, "veldetix");
 
-    // Marker-companion: <pkg.id> contiene "<cwd>\n" (§31).
+    // Marker-companion: <pkg.id> contiene "<cwd>\n".
     public static string RobochatMarker => System.IO.Path.Combine(SuppressDir, "robochat");
 
-    // Done-flag nella CARTELLA DEL PACCHETTO (§31): contratto di pacchetto,
+    // Done-flag nella CARTELLA DEL PACCHETTO: contratto di pacchetto,
     // niente marker/scansioni specifici di Robochat. Fallback nella
     // cartella di sviluppo sotto LocalAppData.
     private static string PkgRootDir => System.IO.Path.Combine(Veldetix.Core.SuitePaths.RoamingAppData, "McNeel", "Rhinoceros", "packages", "8.0", "robino");
@@ -30,7 +30,7 @@ public static class Onboarding
         ? System.IO.Path.Combine(PkgRootDir, "onboarding-done")
         : DevDoneFlag;
 
-    // Migrazione una-tantum dalla posizione di sviluppo (§31): il plugin
+    // Migrazione una-tantum dalla posizione di sviluppo: il plugin
     // messo sotto packages puo' aver lasciato il flag vecchio — lo copia
     // nella root del pacchetto e lo rimuove. Idempotente; best-effort.
     private static void MigrateDoneFlag()
@@ -69,7 +69,7 @@ public static class Onboarding
     public static void Install()
     {
         // Idle one-shot: tentativi LIMITATI + RINUNCIO
-        // (un'eccezione non deve rischedulare all'infinito, §31).
+        // (un'eccezione non deve rischedulare all'infinito).
         EventHandler? h = null; int attempts = 0;
         h = (_, _) =>
         {
@@ -87,7 +87,7 @@ public static class Onboarding
     /// <returns>true = decisione presa (handler rimosso), false = riprovare al prossimo idle</returns>
     private static bool Bootstrap()
     {
-        DepositRobochatContextPlugin();   // skill in %LocalAppData%\Robochat\context-plugins\ (§32): vale per tutti
+        DepositRobochatContextPlugin();   // skill in %LocalAppData%\Robochat\context-plugins\: vale per tutti
         MigrateDoneFlag();
         if (System.IO.File.Exists(MyMarker))
         {
@@ -98,7 +98,7 @@ public static class Onboarding
                 cwd = DefaultCwd;                       // mai su stringa non valida (CWD('') → crash Robochat)
             }
             var (ok, where) = InstallSkill(cwd);
-            // suite headless: il marker e' QUELLO nostro (contratto di pacchetto §31)
+            // suite headless: il marker e' QUELLO nostro (contratto di pacchetto)
             RhinoApp.WriteLine(ok ? $"[Robino] onboarding headless (suite): skill in {cwd}" : $"[Robino] onboarding headless: {where}");
             MarkDone(cwd);
             try { System.IO.File.Delete(MyMarker); } catch { }   // marker nostro, non di terzi
@@ -140,7 +140,7 @@ public static class Onboarding
         return System.IO.Directory.Exists(dev) ? dev : null;
     }
 
-    // Sezione ROBOCHAT (§32): deposita la context-plugin Robino in %LocalAppData%\Robochat\context-plugins\.
+    // Sezione ROBOCHAT: deposita la context-plugin Robino in %LocalAppData%\Robochat\context-plugins\.
     // Idempotente via VERSION in payload.json.
     public static void DepositRobochatContextPlugin()
     {
@@ -247,7 +247,7 @@ public static class Onboarding
         catch (Exception exc) { return (false, exc.Message); }
     }
 
-    /// <summary>A fine onboarding comunica il dock (§31): aggiorna
+    /// <summary>A fine onboarding comunica il dock: aggiorna
     ///  il marker robochat se ancora presente (il consumer non e' ancora
     ///  partito: lo leggera' dopo). Se Robochat e' gia'
     ///  attivo, viene aperto da OpenRobochatAtFinish.</summary>
@@ -263,9 +263,9 @@ public static class Onboarding
     }
 
     /// <summary>Apre la UI di Robochat al finish — unica superficie chat di
-    /// Veldetix (§1 README). Se Robochat non e' ancora caricato (install a caldo
+    /// Veldetix. Se Robochat non e' ancora caricato (install a caldo
     /// fallito o marker appena scritto), aspetta il riavvio: il marker glielo
-    /// fara' aprire da solo sul dock scelto (§31).</summary>
+    /// fara' aprire da solo sul dock scelto.</summary>
     public static void OpenRobochatAtFinish()
     {
         try

@@ -1,6 +1,6 @@
 namespace Veldetix.Perception;
 
-/// <summary>Origine di un oggetto (TD §8a): chi l'ha creato e quanto l'AI puo' toccarlo.</summary>
+/// <summary>Origine di un oggetto: chi l'ha creato e quanto l'AI puo' toccarlo.</summary>
 public enum OriginTag
 {
     /// <summary>Oggetto senza tag: fatto dall'operatore.</summary>
@@ -19,7 +19,7 @@ public enum TouchDecision
 }
 
 /// <summary>
-/// Sidecar di provenienza (TD §8a): l'origine vive SULL'OGGETTO come user string degli
+/// Sidecar di provenienza: l'origine vive SULL'OGGETTO come user string degli
 /// attributi, committata nel documento, cosi' viaggia con il modello.
 /// </summary>
 public static class Provenance

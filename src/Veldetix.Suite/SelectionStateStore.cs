@@ -4,10 +4,10 @@ namespace Veldetix.Perception;
 
 public static class SelectionStateStore
 {
-    // SEL — §2.3/R-007: lo stato di selezione è dello STATO di Rhino
+    // Lo stato di selezione è dello STATO di Rhino
     // (proprietà dell'oggetto), NON della viewport. UIBridge lo legge
     // al bootstrap/SR; gli eventi Rhino ridisegnano senza re-SR.
-    // M2-14: per-RhinoDoc — niente "aggiornamento globale" che
+    // Per-RhinoDoc — niente "aggiornamento globale" che
     // mescolava i documenti in Rhino 8 multi-doc.
     private static bool _installed;
     private static readonly ConditionalWeakTable<Rhino.RhinoDoc, HashSet<Guid>> _byDoc = new();

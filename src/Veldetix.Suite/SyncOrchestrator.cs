@@ -1,22 +1,22 @@
 namespace Veldetix.Perception;
 
 /// <summary>
-/// SYNC — l'orchestratore dei livelli. Stato canonico = il modello 3D
-/// (README — Sync, §2.1). La mappa è un'astrazione che SEGUE il modello.
+/// SYNC — l'orchestratore dei livelli. Stato canonico = il modello 3D.
+/// La mappa è un'astrazione che SEGUE il modello.
 ///
 ///   L2 INV  — VERIFICA per conteggio: nessuna azione correttiva.
 ///   L3 REB  — RE-BOOTSTRAP dai Document Objects: forzato, oppure
 ///             auto-heal se il conteggio trova deriva (severity
 ///             `minor`/`alarm`).
-///   L4 REC  — il REB non riconcilia → eccezione (§2.6).
+///   L4 REC  — il REB non riconcilia → eccezione.
 /// </summary>
 public static class SyncOrchestrator
 {
-    private const double Threshold = 0.10; // §2.2: |real-map| / real > 10%
+    private const double Threshold = 0.10; // |real-map| / real > 10%
 
     /// <summary>
-    /// Esegue la verifica di consistenza. Ritorna il telemetry/result
-    /// (forma §4.2). Lancia DslException se la mappa non riconcilia.
+    /// Esegue la verifica di consistenza. Ritorna il telemetry/result.
+    /// Lancia DslException se la mappa non riconcilia.
     /// </summary>
     public static Dictionary<string, object?> Run(string level)
     {
@@ -48,7 +48,7 @@ public static class SyncOrchestrator
             }
 
             // auto-heal su deriva.
-            // D18 — telemetria `drift`: reale vs mappa PRIMA del re-bootstrap.
+            // telemetria `drift`: reale vs mappa PRIMA del re-bootstrap.
             var drift = Math.Abs(realCount - mapCount);
             if (drift == 0)
                 return Result("L2", realCount, mapCount, "in_sync", null);
@@ -57,7 +57,7 @@ public static class SyncOrchestrator
             int after = map.BootScan(doc);
             int afterReal = MentalMap.RealCount(doc);
             // L4 — il re-bootstrap non riconcilia: informare il CdO, non
-            // proseguire con la mappa inaffidabile (lancia, §2.6).
+            // proseguire con la mappa inaffidabile (lancia).
             if (after != afterReal)
                 throw new Veldetix.Core.DslException(
                     "ERROR_STATE_UNSYNCED",

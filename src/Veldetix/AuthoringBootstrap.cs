@@ -3,7 +3,7 @@ namespace Veldetix.Authoring;
 // Manifests are reload-permanent but assemblies are discarded on exit, so every initialized
 // vertical calls Recover() on OnLoad: orphans recompile from their HELD source; a source
 // that no longer compiles keeps its manifest REGISTERED but with no loadable assembly
-// (revert=manifests survive compile failure, design doc §6) so touch reports it instead of
+// (revert=manifests survive compile failure) so touch reports it instead of
 // silently dropping the tool. Cost: one warm compile per promoted tool per session start.
 
 /// <summary>Process-start re-load of promoted tools (build-to-grow: reloads must not dead-letter the AI).</summary>

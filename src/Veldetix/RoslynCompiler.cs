@@ -11,7 +11,7 @@ public sealed class RoslynCompiler
     /// <summary>
     /// Compiles <paramref name="source"/> into a library named <paramref name="name"/>, referencing
     /// every assembly already loaded (the plug-in itself, RhinoCommon…), since tool sources call the
-    /// plug-in. Errors come back as structured diagnostics (§6a), never a raw Roslyn dump.
+    /// plug-in. Errors come back as structured diagnostics, never a raw Roslyn dump.
     /// </summary>
     public CompileResult Compile(string source, string name)
     {
