@@ -79,7 +79,7 @@ public static class VeldetixContext
     /// can skip the NumToFrame encode entirely and stay byte-identical to the unmodified path
     /// (the scene-equivalence gate).
     /// </summary>
-    public static bool WorkFrameIsDefault => WorkFrame == (IFrame)PlaneFrame.WorldXY;
+    public static bool WorkFrameIsDefault => WorkFrame == PlaneFrame.WorldXY;
 
     /// <summary>
     /// Sets the active work frame to <paramref name="f"/> and records that <paramref name="f"/>

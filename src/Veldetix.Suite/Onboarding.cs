@@ -24,7 +24,7 @@ public static class Onboarding
     // Done-flag nella CARTELLA DEL PACCHETTO: contratto di pacchetto,
     // niente marker/scansioni specifici di Robochat. Fallback nella
     // cartella di sviluppo sotto LocalAppData.
-    private static string PkgRootDir => System.IO.Path.Combine(Veldetix.Core.SuitePaths.RoamingAppData, "McNeel", "Rhinoceros", "packages", "8.0", "robino");
+    private static string PkgRootDir => System.IO.Path.Combine(Veldetix.Core.SuitePaths.McNeelRoot, "packages", "8.0", "robino");
     private static string DevDoneFlag => System.IO.Path.Combine(Veldetix.Core.SuitePaths.LocalAppData, "Veldetix", "robino", "onboarding-done");
     public static string DoneFlag => System.IO.Directory.Exists(PkgRootDir)
         ? System.IO.Path.Combine(PkgRootDir, "onboarding-done")
@@ -201,7 +201,7 @@ public static class Onboarding
     {
         try
         {
-            var packages = System.IO.Path.Combine(Veldetix.Core.SuitePaths.RoamingAppData, "McNeel", "Rhinoceros", "packages", "8.0");
+            var packages = System.IO.Path.Combine(Veldetix.Core.SuitePaths.McNeelRoot, "packages", "8.0");
             var pkg = System.IO.Path.Combine(packages, pkgId);
             if (RemoveCarcassIfAny(pkg)) RhinoApp.WriteLine($"[Robino] companion {pkgId}: carcassa pacchetto rilevata - rimuovo e reinstallo");
             if (!System.IO.Directory.Exists(pkg))
@@ -212,7 +212,7 @@ public static class Onboarding
                 using var pyak = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(yak, $"install {pkgId}")
                 { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true })!;
                 var errT = pyak.StandardError.ReadToEndAsync();
-                var _ = pyak.StandardOutput.ReadToEndAsync();
+                _ = pyak.StandardOutput.ReadToEndAsync();
                 if (!pyak.WaitForExit(180_000)) { try { pyak.Kill(); } catch { } return (false, $"yak install {pkgId}: timeout 3 min (rete giu'?)"); }
                 var ye = "";
                 try { ye = errT.GetAwaiter().GetResult(); } catch { }
@@ -276,7 +276,7 @@ public static class Onboarding
                 {
                     if (Rhino.Commands.Command.LookupCommandId("Robochat", true) != Guid.Empty)
                         RhinoApp.RunScript("_Robochat", false);
-                    else if (System.IO.Directory.Exists(System.IO.Path.Combine(Veldetix.Core.SuitePaths.RoamingAppData, "McNeel", "Rhinoceros", "packages", "8.0", "robochat")))
+                    else if (System.IO.Directory.Exists(System.IO.Path.Combine(Veldetix.Core.SuitePaths.McNeelRoot, "packages", "8.0", "robochat")))
                         RhinoApp.WriteLine("[Robino] Robochat installato ma non ancora caricato: si apre al prossimo avvio di Rhino (comando Robochat)");
                 }
                 catch { }
@@ -353,7 +353,7 @@ public static class Onboarding
     // Stato per pacchetto: none / full (pacchetto presente).
     public static string SuiteListJson()
     {
-        var packagesDir = System.IO.Path.Combine(Veldetix.Core.SuitePaths.RoamingAppData, "McNeel", "Rhinoceros", "packages", "8.0");
+        var packagesDir = System.IO.Path.Combine(Veldetix.Core.SuitePaths.McNeelRoot, "packages", "8.0");
         var entries = new Dictionary<string, object?>[]
         {
             new Dictionary<string, object?> { ["id"] = "robochat", ["name"] = "Robochat", ["desc"] = "Claude terminal inside Rhino - chat with your AI copilot in a panel.", ["state"] = System.IO.Directory.Exists(System.IO.Path.Combine(packagesDir, "robochat")) ? "full" : "none" },

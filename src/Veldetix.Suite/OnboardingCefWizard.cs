@@ -1,6 +1,5 @@
 using System.Windows.Forms;
 using Rhino;
-using Veldetix.Onboarding;
 
 namespace Veldetix.Onboarding;
 

@@ -64,7 +64,7 @@ public static class SyncOrchestrator
                     $"L4: rebuild non riconcilia (doc={afterReal}, map={after})");
             var severity = driftPct > Threshold || unloaded ? "alarm" : "minor";
             return Result("L3", afterReal, after, "rebuilt", severity);
-        }, 10_000);
+        }, Veldetix.Core.RhinoUi.DefaultTimeoutMs);
     }
 
     private static Dictionary<string, object?> Result(string level, int doc, int map,
