@@ -1,5 +1,3 @@
-using Drawing = System.Drawing;
-using Eto.Drawing;
 using Eto.Forms;
 using System.Text.Json;
 
